@@ -1,0 +1,7 @@
+#nullable enable
+
+using TextExpander.Core;
+
+namespace TextExpander.App;
+
+public sealed record PickerResult(PickerOutcome Outcome, Snippet? Snippet);
