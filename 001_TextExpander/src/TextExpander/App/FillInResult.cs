@@ -5,7 +5,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using TextExpander.Core.Models;
+using TextExpander.Core;
 using Windows.System;
 
 namespace TextExpander.App;

@@ -159,7 +159,7 @@ public sealed partial class FillInWindow : Window
                 datePicker.DateChanged += (_, _) => UpdateMirrors();
                 field = datePicker;
                 break;
-            case PlaceholderKind.List:
+            case PlaceholderKind.Dropdown:
                 var list = new ComboBox
                 {
                     ItemsSource = placeholder.Options,

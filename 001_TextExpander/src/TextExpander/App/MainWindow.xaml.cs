@@ -768,8 +768,8 @@ public sealed partial class MainWindow : Window
     private string Describe(ShortcutProblem problem, string shortcut) => problem switch
     {
         ShortcutProblem.Empty => "Enter a shortcut.",
-        ShortcutProblem.ContainsSpace => "Shortcuts can't contain spaces.",
-        ShortcutProblem.ContainsTrigger => $"Shortcuts can't contain the trigger character {Data.Trigger}.",
+        ShortcutProblem.HasWhitespace => "Shortcuts can't contain spaces.",
+        ShortcutProblem.HasTrigger => $"Shortcuts can't contain the trigger character {Data.Trigger}.",
         ShortcutProblem.TooLong => $"Shortcuts can be at most {40} characters.",
         ShortcutProblem.Duplicate => $"{Data.Trigger}{shortcut} is already used by another snippet.",
         _ => "",

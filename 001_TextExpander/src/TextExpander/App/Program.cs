@@ -24,7 +24,7 @@ public static class Program
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
             try
             {
-                _ = new App();
+                new App();
             }
             catch (Exception ex)
             {

@@ -169,7 +169,7 @@ internal sealed class TextInjector(InputMonitor monitor, nint clipboardOwner,
             return (result.Outcome, null);
 
         await ReturnFocusAsync(target, selection);
-        return result.Outcome == FillInOutcome.Confirmed
+        return result.Outcome == FillInOutcome.Inserted
             ? (result.Outcome, Placeholders.Fill(snippet.ExpandedText, result.Values))
             : (result.Outcome, null);
     }
