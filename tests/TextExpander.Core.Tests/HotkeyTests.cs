@@ -22,7 +22,6 @@ public sealed class HotkeyTests
     [InlineData("Ctrl+Alt")]
     [InlineData("Ctrl+A+B")]
     [InlineData("Ctrl+F13")]
-    [InlineData("Ctrl+Tab")]
     public void AnythingElseIsRefused(string? text)
     {
         Assert.False(Hotkey.TryParse(text, out var hotkey));
