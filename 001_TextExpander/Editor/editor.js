@@ -44,8 +44,10 @@
   }
 
   function changed() {
-    const formatted = loadedAsHtml || hasFormatting();
-    post({ type: 'change', id, html: editor.innerHTML, plain: formatted ? null : plainText() });
+    // With no text or image left, what remains is the browser's empty line.
+    const empty = editor.textContent === '' && !editor.querySelector('img');
+    const formatted = loadedAsHtml || (!empty && hasFormatting());
+    post({ type: 'change', id, html: empty ? '' : editor.innerHTML, plain: formatted ? null : empty ? '' : plainText() });
   }
 
   // What the HTML looks like where it's pasted: its source's line breaks are spaces there,

@@ -65,11 +65,22 @@ test('a plain snippet keeps its lines and stays plain until it gets formatting',
   assert.deepEqual((await lastSent()),
     { type: 'change', id: 7, html: '<div>Hi  there</div><div><br></div><div>Bye!</div>', plain: 'Hi  there\n\nBye!' });
 
+  // Joining two lines moves text, and no style that the user didn't give comes with it.
+  await page.keyboard.press('Home');
+  await page.keyboard.press('Backspace');
+  await page.keyboard.press('Backspace');
+  assert.deepEqual((await lastSent()), { type: 'change', id: 7, html: '<div>Hi  thereBye!</div>', plain: 'Hi  thereBye!' });
+
+  await page.keyboard.press('End');
   await page.keyboard.press('Shift+Control+ArrowLeft');
   await page.keyboard.press('Control+b');
   const bolded = (await lastSent());
   assert.equal(bolded.plain, null);
   assert.match(bolded.html, /<b>!<\/b>/);
+
+  await page.keyboard.press('Control+a');
+  await page.keyboard.press('Delete');
+  assert.deepEqual((await lastSent()), { type: 'change', id: 7, html: '', plain: '' });
 });
 
 test('an HTML snippet is shown formatted and its changes come as HTML', async () => {
@@ -80,11 +91,16 @@ test('an HTML snippet is shown formatted and its changes come as HTML', async ()
   await page.keyboard.type(' Li');
   assert.deepEqual((await lastSent()),
     { type: 'change', id: 8, html: '<p>Best regards,</p><p><b>Ana Li</b></p>', plain: null });
+
+  await page.keyboard.press('Control+a');
+  await page.keyboard.press('Delete');
+  assert.deepEqual((await lastSent()), { type: 'change', id: 8, html: '', plain: null });
 });
 
 test('the font picker lists the fonts sent and sets the font of the selection', async () => {
   await send({ type: 'fonts', fonts: ['Arial', 'Georgia'] });
   assert.deepEqual(await page.$$eval('#font option', options => options.map(o => o.value)), ['', 'Arial', 'Georgia']);
+  await send({ type: 'load', content: 'Hello', id: 9 });
   await page.click('#editor');
   await page.keyboard.press('Control+a');
   await page.selectOption('#font', 'Georgia');
