@@ -78,15 +78,14 @@ public static class StandIn
             var query = request.Query;
             if (query["revision"].ToString() is { Length: > 0 } filter)
             {
-                var parts = filter.Split('.', 2);
-                if (parts.Length != 2 || !long.TryParse(parts[1], out var value) || Compare(parts[0]) is not { } compare)
+                if (!filter.StartsWith("gt.", StringComparison.Ordinal) || !long.TryParse(filter["gt.".Length..], out var after))
                     return Results.Json(new { message = $"unsupported filter revision={filter}" }, statusCode: 400);
-                rows = rows.Where(r => compare(r.Revision, value));
+                rows = rows.Where(r => r.Revision > after);
             }
             var order = query["order"].ToString();
-            if (order is not ("" or "revision.asc" or "revision.desc"))
+            if (order is not ("" or "revision.asc"))
                 return Results.Json(new { message = $"unsupported order {order}" }, statusCode: 400);
-            rows = order == "revision.desc" ? rows.OrderByDescending(r => r.Revision) : rows.OrderBy(r => r.Revision);
+            rows = rows.OrderBy(r => r.Revision);
             if (int.TryParse(query["limit"], out var limit)) rows = rows.Take(limit);
             return Results.Json(rows.ToList());
         });
@@ -109,16 +108,6 @@ public static class StandIn
     private static string? Text(JsonElement body, string name) =>
         body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString() : null;
-
-    private static Func<long, long, bool>? Compare(string op) => op switch
-    {
-        "eq" => (a, b) => a == b,
-        "gt" => (a, b) => a > b,
-        "gte" => (a, b) => a >= b,
-        "lt" => (a, b) => a < b,
-        "lte" => (a, b) => a <= b,
-        _ => null,
-    };
 
     internal static string Challenge(string verifier) =>
         Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
