@@ -32,6 +32,8 @@ before(async () => {
       addEventListener: (type, listener) => { if (type === 'message') listeners.push(listener); },
     };
     window.fromApp = data => listeners.forEach(listener => listener({ data }));
+    // Registered before the page's own listener, so the page has seen a selection once this has.
+    document.addEventListener('selectionchange', () => { window.selected = String(window.getSelection()); });
   });
   await page.goto(`http://127.0.0.1:${server.address().port}/editor-host.html`);
 });
@@ -103,6 +105,8 @@ test('the font picker lists the fonts sent and sets the font of the selection', 
   await send({ type: 'load', content: 'Hello', id: 9 });
   await page.click('#editor');
   await page.keyboard.press('Control+a');
+  // The page keeps the selection when selectionchange reports it, a task after the keystroke.
+  await page.waitForFunction(() => window.selected === 'Hello');
   await page.selectOption('#font', 'Georgia');
   assert.match((await lastSent()).html, /font-family: Georgia/);
 });
