@@ -225,8 +225,7 @@ public sealed partial class MainWindow : Window
         // Returning to the same snippet keeps unsaved edits (list selected
         // twice, or a sync refreshing the list); only a different snippet
         // reloads the boxes.
-        var sameSnippet = snippet is not null && ReferenceEquals(snippet, _editing)
-            && snippet.ExpandedText == _expansion;
+        var sameSnippet = snippet is not null && ReferenceEquals(snippet, _editing);
         _editing = snippet;
 
         EmptyText.Visibility = Visibility.Collapsed;
