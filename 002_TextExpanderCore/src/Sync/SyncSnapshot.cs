@@ -8,8 +8,3 @@ namespace TextExpander.Core.Sync;
 /// </summary>
 public sealed record SyncSnapshot(
     IReadOnlyList<Snippet> Snippets, SyncState? State, IReadOnlyDictionary<string, long> Deletions);
-
-/// <summary>
-/// Uploaded counts changes sent, including deletions. Downloaded counts pulled rows.
-/// </summary>
-public sealed record SyncResult(int Uploaded, int Downloaded);
