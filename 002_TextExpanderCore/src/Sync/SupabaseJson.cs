@@ -1,16 +1,12 @@
-#pragma warning disable
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
-namespace TextExpander.Core.Sync
-{
-    using global::System.Text.Json.Serialization;
+namespace TextExpander.Core.Sync;
 
-    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
-    [JsonSerializable(typeof(global::System.Collections.Generic.List<global::TextExpander.Core.Sync.SnippetRow>))]
-    [JsonSerializable(typeof(global::TextExpander.Core.Sync.PushRequest))]
-    [JsonSerializable(typeof(global::TextExpander.Core.Sync.PkceRequest))]
-    [JsonSerializable(typeof(global::TextExpander.Core.Sync.RefreshRequest))]
-    [JsonSerializable(typeof(global::TextExpander.Core.Sync.TokenResponse))]
-    internal sealed partial class SupabaseJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
-}
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
+[JsonSerializable(typeof(List<SnippetRow>))]
+[JsonSerializable(typeof(PushRequest))]
+[JsonSerializable(typeof(PkceRequest))]
+[JsonSerializable(typeof(RefreshRequest))]
+[JsonSerializable(typeof(TokenResponse))]
+internal sealed partial class SupabaseJson : JsonSerializerContext;
