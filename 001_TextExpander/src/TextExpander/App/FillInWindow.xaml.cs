@@ -377,8 +377,8 @@ public sealed partial class FillInWindow : Window
     private void FitPage(double contentHeight)
     {
         SnippetView.Height = contentHeight;
-        ((UIElement)Root).Measure(new Windows.Foundation.Size(ClientWidth, double.PositiveInfinity));
-        var overflow = ((UIElement)Root).DesiredSize.Height - MaxClientHeight;
+        Root.Measure(new Windows.Foundation.Size(ClientWidth, double.PositiveInfinity));
+        var overflow = Root.DesiredSize.Height - MaxClientHeight;
         if (overflow > 0)
         {
             SnippetView.Height = Math.Max(MinPageHeight, contentHeight - overflow);
@@ -389,8 +389,8 @@ public sealed partial class FillInWindow : Window
     // Sizes the window to its content, up to the maximum height.
     private void Fit()
     {
-        ((UIElement)Root).Measure(new Windows.Foundation.Size(ClientWidth, double.PositiveInfinity));
-        PopupPlacement.Place(AppWindow, _anchor, ClientWidth, Math.Min(MaxClientHeight, ((UIElement)Root).DesiredSize.Height));
+        Root.Measure(new Windows.Foundation.Size(ClientWidth, double.PositiveInfinity));
+        PopupPlacement.Place(AppWindow, _anchor, ClientWidth, Math.Min(MaxClientHeight, Root.DesiredSize.Height));
     }
 
     private IReadOnlyDictionary<string, string> CurrentValues() => _pageInUse ? _pageValues : CollectValues();

@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
         if (_app.HotkeyProblem is { } problem)
             ShowStatus(InfoBarSeverity.Warning, "Snippet list shortcut not available", problem);
         else
-            ShowStatus(InfoBarSeverity.Success, hotkey == "Off" ? "Snippet list shortcut turned off"
+            ShowStatus(InfoBarSeverity.Success, hotkey == Hotkey.Off ? "Snippet list shortcut turned off"
                                                                 : "Press " + hotkey + " in any app to pick a snippet");
     }
 
@@ -400,9 +400,9 @@ public sealed partial class MainWindow : Window
         if (core is null || _editorPageReady?.Task.IsCompleted != true)
             return;
 
-        var (text, accent) = ThemeColors.Accent(((FrameworkElement)Content).ActualTheme == ElementTheme.Dark);
+        var (accent, accentText) = ThemeColors.Accent(((FrameworkElement)Content).ActualTheme == ElementTheme.Dark);
         core.PostWebMessageAsJson(JsonSerializer.Serialize(
-            new EditorColors("colors", text, accent), EditorJson.Default.EditorColors));
+            new EditorColors("colors", accent, accentText), EditorJson.Default.EditorColors));
     }
 
     /// <summary>
@@ -769,7 +769,7 @@ public sealed partial class MainWindow : Window
         ShortcutProblem.Empty => "Enter a shortcut.",
         ShortcutProblem.HasWhitespace => "Shortcuts can't contain spaces.",
         ShortcutProblem.HasTrigger => $"Shortcuts can't contain the trigger character {Data.Trigger}.",
-        ShortcutProblem.TooLong => $"Shortcuts can be at most {40} characters.",
+        ShortcutProblem.TooLong => $"Shortcuts can be at most {SnippetRules.MaxShortcutLength} characters.",
         ShortcutProblem.Duplicate => $"{Data.Trigger}{shortcut} is already used by another snippet.",
         _ => "",
     };

@@ -4,7 +4,7 @@ namespace TextExpander.App;
 
 internal static class ThemeColors
 {
-    public static (string Accent, string AccentSoft) Accent(bool dark)
+    public static (string Accent, string AccentText) Accent(bool dark)
     {
         var settings = new UISettings();
         var accent = settings.GetColorValue(dark ? UIColorType.AccentLight2 : UIColorType.AccentDark1);

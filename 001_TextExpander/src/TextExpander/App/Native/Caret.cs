@@ -13,9 +13,6 @@ internal static class Caret
     // document or window than the field being typed in.
     private const int MaxFieldHeight = 120;
 
-    private const int UIA_TextPatternId = 10014;
-    private const int UIA_TextPattern2Id = 10024;
-
     private static IUIAutomation? s_automation;
 
     private static readonly TimeSpan AccessibilityTimeout = TimeSpan.FromMilliseconds(400);
@@ -114,7 +111,7 @@ internal static class Caret
             // rectangle is the whole field, so the popup lands in the middle of it instead of
             // under the insertion point. A field with no TextPattern falls through to that
             // rectangle, and below that to the pointer.
-            if (element.GetCurrentPattern(UIA_TextPattern2Id) is IUIAutomationTextPattern2 text2)
+            if (element.GetCurrentPattern(UIA_PatternIds.UIA_TextPattern2Id) is IUIAutomationTextPattern2 text2)
             {
                 // GetCaretRange answers for the caret itself, even with no selection.
                 var range = text2.GetCaretRange(out _);
@@ -122,7 +119,7 @@ internal static class Caret
                     return careted;
             }
 
-            if (element.GetCurrentPattern(UIA_TextPatternId) is IUIAutomationTextPattern text)
+            if (element.GetCurrentPattern(UIA_PatternIds.UIA_TextPatternId) is IUIAutomationTextPattern text)
             {
                 var selection = text.GetSelection();
                 if (selection is not null && selection.Length > 0)

@@ -278,7 +278,7 @@ sealed class InputMonitor : IDisposable
     /// <returns>Whether the keystroke is one of ours and shouldn't reach the rest of the system.</returns>
     private bool HandleKey(uint message, KBDLLHOOKSTRUCT key)
     {
-        if ((key.flags & LLKHF_INJECTED) != 0 && (nint)key.dwExtraInfo == (nint)InjectedMarker)
+        if ((key.flags & LLKHF_INJECTED) != 0 && key.dwExtraInfo == InjectedMarker)
         {
             return false; // the expansion typing itself back in — never ours to check
         }

@@ -23,7 +23,7 @@ static class StartupRegistration
     {
         if (AppInfo.IsPackaged)
         {
-            var task = await global::Windows.ApplicationModel.StartupTask.GetAsync("TextExpanderStartup");
+            var task = await StartupTask.GetAsync(AppInfo.StartupTaskId);
 
             var enabled = task.State is StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy;
 
@@ -42,7 +42,7 @@ static class StartupRegistration
     {
         if (AppInfo.IsPackaged)
         {
-            var task = await global::Windows.ApplicationModel.StartupTask.GetAsync("TextExpanderStartup");
+            var task = await StartupTask.GetAsync(AppInfo.StartupTaskId);
 
             if (!enabled)
             {

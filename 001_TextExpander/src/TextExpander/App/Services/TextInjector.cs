@@ -59,7 +59,7 @@ internal sealed class TextInjector(InputMonitor monitor, nint clipboardOwner,
 
                     // Let go of the modifiers before the dialog can open: a modifier still held
                     // from the trigger must not change what the dialog's keys mean.
-                    var releaseInput = new InputBuilder((nuint)0x54455850);
+                    var releaseInput = new InputBuilder(InputMonitor.InjectedMarker);
                     ReleaseModifiers(releaseInput);
                     releaseInput.Send();
                     var (outcome, final) = await FillInAsync(match.Snippet, target, anchor, selection);
@@ -181,7 +181,7 @@ internal sealed class TextInjector(InputMonitor monitor, nint clipboardOwner,
     private async Task<Injection> InjectAsync(string text, int deleteCount)
     {
         var plan = ExpansionPlan.For(text);
-        var input = new InputBuilder((nuint)0x54455850);
+        var input = new InputBuilder(InputMonitor.InjectedMarker);
 
         // Release every modifier the user is still physically holding before synthesising anything.
         // The trigger is often the last keystroke of a gesture the user is still finishing, and a
@@ -258,7 +258,7 @@ internal sealed class TextInjector(InputMonitor monitor, nint clipboardOwner,
             return;       // every element of the abbreviation already reached the app
 
         // The untyped remainder, as plain Unicode keystrokes.
-        new InputBuilder((nuint)0x54455850).Text(text.SubstringByTextElements(alreadyTyped)).Send();
+        new InputBuilder(InputMonitor.InjectedMarker).Text(text.SubstringByTextElements(alreadyTyped)).Send();
     }
 
     /// <summary>
