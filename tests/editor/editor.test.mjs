@@ -7,7 +7,7 @@ import fs from 'node:fs';
 import path from 'node:path';
 import { chromium } from 'playwright-core';
 
-const folder = path.resolve(import.meta.dirname, '../../001_TextExpander/Editor');
+const folder = path.resolve(import.meta.dirname, '../../TextExpander/Editor');
 let server, browser, page;
 
 before(async () => {
